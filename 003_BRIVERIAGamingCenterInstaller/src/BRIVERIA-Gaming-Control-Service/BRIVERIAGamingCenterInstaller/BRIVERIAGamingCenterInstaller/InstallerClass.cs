@@ -224,7 +224,7 @@ namespace installer
 
         public override void Commit(IDictionary savedState)
         {
-            ASUSAPI.BriveriaAPIClass.SetFullControl(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64,
+            BriveriaAPIClass.SetFullControl(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64,
                 @"SOFTWARE\BRIVERIA\BRIVERIA Gaming Control Service");
             base.Commit(savedState);
         }
