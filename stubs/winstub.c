@@ -429,12 +429,14 @@ int main(int argc, char **argv)
     } else if (!strcmp(command, "resume") && pid) {
         result = SendServiceControl(pid, 13, 18, NULL, 0);   /* PBT_APMRESUMEAUTOMATIC */
     } else if ((!strcmp(command, "arrival") || !strcmp(command, "removal")) && argc == 5 && pid) {
-        struct { int32_t dbcc_size, dbcc_devicetype, dbcc_reserved; uint8_t dbcc_classguid[16]; uint16_t dbcc_name[255]; } device = { 0, 5 };
+        /* DEV_BROADCAST_DEVICEINTERFACE_W. Mono reads a ByValArray of char as 8-bit text whatever the CharSet,
+           so the name goes one byte a character, in the room that the UTF-16 name takes on Windows. */
+        struct { int32_t dbcc_size, dbcc_devicetype, dbcc_reserved; uint8_t dbcc_classguid[16]; char dbcc_name[510]; } device = { 0, 5 };
         size_t length = strlen(argv[4]);
         if (!parse_guid(argv[3], device.dbcc_classguid) || length >= 255)
             return fprintf(stderr, "sc: a class GUID such as {5B45201D-F2F2-4F3B-85BB-30FF1F953599} and a shorter device name\n"), 2;
         for (size_t i = 0; i < length; i++)
-            device.dbcc_name[i] = (uint8_t)argv[4][i];
+            device.dbcc_name[i] = argv[4][i];
         device.dbcc_size = 28 + 2 * (length + 1);
         result = SendServiceControl(pid, 11, command[0] == 'a' ? 0x8000 : 0x8004, &device, sizeof device);  /* DBT_DEVICEARRIVAL, DBT_DEVICEREMOVECOMPLETE */
     } else if (argc < 3 || !pid) {
