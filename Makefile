@@ -2,7 +2,7 @@
 # test:  also sets up the stand-in machine, then runs the tests under Mono
 export MONO_IOMAP = all
 export WINSTUB_DIR ?= /var/lib/winstub
-XUNIT = $(HOME)/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+XUNIT = $(or $(NUGET_PACKAGES),$(HOME)/.nuget/packages)/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 
 build:
 	dotnet build DorroRo.slnx
