@@ -20,15 +20,21 @@ namespace BriveriaWin32API.ASUSAPI
 
     public static class BriveriaAPIClass
     {
+        private static IntPtr OpenManager()
+        {
+            IntPtr scm = Advapi32.OpenSCManager(null, null, Advapi32.SC_MANAGER_ALL_ACCESS);
+            if (scm == IntPtr.Zero)
+                throw new ApplicationException("Could not open the service control manager.");
+            return scm;
+        }
+
         /// <summary>
         /// Creates the service (or opens it where it exists) and starts it.
         /// </summary>
         public static void InstallAndStart(string serviceName, string displayName, int serviceType, string binaryPath, ServiceBootFlag bootFlag)
         {
             Logger.log_info("Begin - " + serviceName + " : " + binaryPath, typeof(BriveriaAPIClass).Name, "InstallAndStart");
-            IntPtr scm = Advapi32.OpenSCManager(null, null, Advapi32.SC_MANAGER_ALL_ACCESS);
-            if (scm == IntPtr.Zero)
-                throw new ApplicationException("Could not open the service control manager.");
+            IntPtr scm = OpenManager();
             try
             {
                 IntPtr service = Advapi32.OpenService(scm, serviceName, Advapi32.SERVICE_ALL_ACCESS);
@@ -61,9 +67,7 @@ namespace BriveriaWin32API.ASUSAPI
         public static void Uninstall(string serviceName)
         {
             Logger.log_info("Begin - " + serviceName, typeof(BriveriaAPIClass).Name, "Uninstall");
-            IntPtr scm = Advapi32.OpenSCManager(null, null, Advapi32.SC_MANAGER_ALL_ACCESS);
-            if (scm == IntPtr.Zero)
-                throw new ApplicationException("Could not open the service control manager.");
+            IntPtr scm = OpenManager();
             try
             {
                 IntPtr service = Advapi32.OpenService(scm, serviceName, Advapi32.SERVICE_ALL_ACCESS);
