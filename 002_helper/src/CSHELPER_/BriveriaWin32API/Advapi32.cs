@@ -25,7 +25,6 @@ namespace BriveriaWin32API
         public const int SERVICE_ALL_ACCESS = 0x000F01FF;
         public const int SERVICE_ERROR_NORMAL = 0x00000001;
         public const int SERVICE_CONTROL_STOP = 0x00000001;
-        public const int SERVICE_STOPPED = 0x00000001;
 
         public delegate int ServiceControlHandlerEx(int control, int eventType, IntPtr eventData, IntPtr context);
 
