@@ -31,16 +31,18 @@ void DeleteGPUControlClassInstance(GPU_CONTROL *handle)
 int ConfigureGPUOverClock(GPU_CONTROL *handle, int processorClockOffset, int memoryClockOffset, int voltageOffset)
 {
     const char *dir = getenv("WINSTUB_DIR");
-    char path[4096];
+    char path[4096], temp[4100];
     FILE *file;
     dir = dir && *dir ? dir : "/var/lib/winstub";
     mkdir(dir, 0755);
     snprintf(path, sizeof path, "%s/gpu", dir);
-    if (!(file = fopen(path, "w")))
+    snprintf(temp, sizeof temp, "%s.tmp", path);
+    if (!(file = fopen(temp, "w")))
         return handle->lastError = errno;
     fprintf(file, "ProcessorClockOffset=%d\nMemoryClockOffset=%d\nVoltageOffset=%d\n",
             processorClockOffset, memoryClockOffset, voltageOffset);
-    handle->lastError = fclose(file) == 0 ? 0 : errno;
+    /* written aside, then renamed, so that a reader never sees the state half written */
+    handle->lastError = fclose(file) == 0 && rename(temp, path) == 0 ? 0 : errno;
     return handle->lastError;
 }
 
