@@ -14,7 +14,10 @@ build:
 machine: build
 	stubs/machine.sh $(CURDIR)/bin/
 
+# the tests start from a stand-in machine state of their own, whatever an earlier run left
+test: WINSTUB_DIR = $(CURDIR)/bin/winstub
 test: machine
+	rm -rf $(WINSTUB_DIR)
 	mono $(XUNIT) bin/Tests.dll -noshadow -parallel none
 
 start: machine

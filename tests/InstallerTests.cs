@@ -13,6 +13,7 @@ public class InstallerTests
     public InstallerTests()
     {
         Machine.ShipConfiguration(false);
+        Machine.Sc("ac");
         Machine.ForgetOffsets();
     }
 
