@@ -12,9 +12,7 @@ public class InstallerTests
 
     public InstallerTests()
     {
-        Machine.ShipConfiguration(false);
-        Machine.Sc("ac");
-        Machine.ForgetOffsets();
+        Machine.Reset(false);
     }
 
     static InstallerClass Installer()

@@ -24,8 +24,11 @@ static class Machine
         return values["ProcessorClockOffset"] + "/" + values["MemoryClockOffset"];
     }
 
-    public static void ForgetOffsets()
+    // Where each test starts: on AC power, no offsets applied, the configuration in the data folder or not
+    public static void Reset(bool configurationShipped)
     {
+        ShipConfiguration(configurationShipped);
+        Sc("ac");
         File.Delete(Path.Combine(State, "gpu"));
     }
 

@@ -20,9 +20,7 @@ public class ServiceTests
 
     public ServiceTests()
     {
-        Machine.ShipConfiguration(true);
-        Machine.Sc("ac");
-        Machine.ForgetOffsets();
+        Machine.Reset(true);
     }
 
     static void Run(Action job)
