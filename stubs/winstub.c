@@ -330,9 +330,12 @@ BOOL StartService(void *service, int argc, const char **argv)
     if (pid == 0) {
         setsid();
         freopen("/dev/null", "r", stdin);
+        freopen("/dev/null", "w", stdout);
+        freopen("/dev/null", "w", stderr);
         setenv("MONO_IOMAP", "all", 1);
+        /* --no-daemon: mono-service stays this child, so that a start that fails is seen */
         if (chdir(binary) == 0)
-            execlp("mono-service", "mono-service", lockOption, slash + 1, (char *)NULL);
+            execlp("mono-service", "mono-service", "--no-daemon", lockOption, slash + 1, (char *)NULL);
         _exit(127);
     }
     for (int i = 0; pid > 0 && i < 200; i++) {
@@ -349,10 +352,10 @@ static void stop_process(int pid)
 {
     SendServiceControl(pid, 1, 0, NULL, 0);
     kill(pid, SIGTERM);
-    for (int i = 0; i < 300 && alive(pid); i++) {
-        waitpid(pid, NULL, WNOHANG);
+    /* a child of this process is waited for until it is reaped (a killed mono's main thread is a zombie
+       before its other threads end), any other process until it is gone */
+    for (int i = 0; i < 300 && (waitpid(pid, NULL, WNOHANG) == 0 || alive(pid)); i++)
         usleep(50000);
-    }
 }
 
 /* A stop goes to the service's handler, then mono-service is ended; any other control goes to the handler. */

@@ -63,12 +63,14 @@ public class InstallerTests
             Installer().Install(new Hashtable());
             Assert.Empty(Directory.GetFiles(Machine.DataFolder));
             Assert.Contains("StartType=3", Machine.ServiceRecord("DorroRo"));
+            Assert.True(Machine.Running("DorroRo"));
         }
         finally
         {
             Installer().Uninstall(new Hashtable());
             Machine.SetValue(Bios, "SystemProductName", old);
         }
+        Assert.False(Machine.Running("DorroRo"));
     }
 
     [Fact]

@@ -39,6 +39,13 @@ static class Machine
         Assert.Equal(expected, Offsets());
     }
 
+    // The service runs while mono-service's lock file names a live process
+    public static bool Running(string name)
+    {
+        string lockFile = Path.Combine(State, name + ".lock");
+        return File.Exists(lockFile) && Directory.Exists("/proc/" + File.ReadAllText(lockFile).Trim());
+    }
+
     public static string ServiceRecord(string name)
     {
         string file = Path.Combine(State, "services", name);
