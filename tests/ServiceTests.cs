@@ -34,7 +34,6 @@ public class ServiceTests
         finally
         {
             service.End();
-            Machine.Sc("ac");
         }
     }
 
