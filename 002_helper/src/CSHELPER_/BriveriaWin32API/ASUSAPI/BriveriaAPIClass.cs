@@ -92,7 +92,7 @@ namespace BriveriaWin32API.ASUSAPI
         }
 
         /// <summary>
-        /// Gives Everyone full control of the registry key.
+        /// Gives Everyone read access to the registry key.
         /// </summary>
         public static void SetFullControl(RegistryHive hive, RegistryView view, string subKey)
         {
@@ -103,11 +103,11 @@ namespace BriveriaWin32API.ASUSAPI
                 {
                     RegistrySecurity security = key.GetAccessControl();
                     SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-                    security.AddAccessRule(new RegistryAccessRule(everyone, RegistryRights.FullControl,
+                    security.AddAccessRule(new RegistryAccessRule(everyone, RegistryRights.ReadKey,
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
                     key.SetAccessControl(security);
                 }
-                Logger.log_info("Full control given - " + subKey, typeof(BriveriaAPIClass).Name, "SetFullControl");
+                Logger.log_info("Read access given - " + subKey, typeof(BriveriaAPIClass).Name, "SetFullControl");
             }
             catch (Exception ex)
             {

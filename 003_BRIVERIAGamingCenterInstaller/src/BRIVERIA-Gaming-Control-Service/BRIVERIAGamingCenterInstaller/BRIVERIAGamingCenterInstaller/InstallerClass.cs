@@ -89,7 +89,7 @@ namespace installer
                                     DirectoryInfo info2 = System.IO.Directory.CreateDirectory(folderName);
                                     DirectorySecurity accessControl = info2.GetAccessControl();
                                     SecurityIdentifier identity = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-                                    accessControl.AddAccessRule(new FileSystemAccessRule(identity, FileSystemRights.FullControl, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+                                    accessControl.AddAccessRule(new FileSystemAccessRule(identity, FileSystemRights.ReadAndExecute, InheritanceFlags.ObjectInherit | InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
                                     info2.SetAccessControl(accessControl);
                                 }
                                 System.IO.File.Copy(c.LoadXMLFilePath, folderName + "\\" + info.Name, true);
