@@ -535,11 +535,14 @@ namespace DorroRo
             IntPtr devInterfacePtr = Marshal.AllocHGlobal(devInterface.dbcc_size);
             Marshal.StructureToPtr(devInterface, devInterfacePtr, true);
             deviceEventHandle = User32.RegisterDeviceNotification(this.ServiceHandle, devInterfacePtr, 1);
+            Marshal.FreeHGlobal(devInterfacePtr);
             Logger.log_info("Event Handle : " + deviceEventHandle, this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
         }
         protected override void OnStop()
         {
             Logger.log_info("Being - ", this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
+            if (BehaviorStatusTimer != null)
+                BehaviorStatusTimer.Stop();
             if (g_GPUTuningControlHelper != null)
             {
                 g_GPUTuningControlHelper.ConfigureTuningValue(0, 0);
