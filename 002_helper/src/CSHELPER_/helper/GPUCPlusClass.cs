@@ -174,6 +174,7 @@ namespace WeldaTix
 
             if (!bRetVal)
             {
+                g_GPUHelper.Free();
                 g_GPUHelper = null;
             }
 
