@@ -127,6 +127,7 @@ namespace installer
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
 
