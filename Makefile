@@ -24,7 +24,7 @@ start: machine
 	cd bin && mono-service -l:$(WINSTUB_DIR)/DorroRo.lock DorroRo.exe
 
 install: machine
-	mono bin/InstallerHost.exe bin/BRIVERIAGamingCenterInstaller.dll /SrcDir=$(CURDIR)/003_BRIVERIAGamingCenterInstaller/
+	mono bin/InstallerHost.exe bin/BRIVERIAGamingCenterInstaller.dll /SrcDir=$(CURDIR)/src/BRIVERIAGamingCenterInstaller/
 
 uninstall:
 	mono bin/InstallerHost.exe /u bin/BRIVERIAGamingCenterInstaller.dll

@@ -18,7 +18,7 @@ public class InstallerTests
     static InstallerClass Installer()
     {
         InstallerClass installer = new InstallerClass { Context = new InstallContext() };
-        installer.Context.Parameters["SrcDir"] = Path.GetFullPath(Path.Combine(Machine.Bin, "..", "003_BRIVERIAGamingCenterInstaller")) + "/";
+        installer.Context.Parameters["SrcDir"] = Path.GetFullPath(Path.Combine(Machine.Bin, "..", "src", "BRIVERIAGamingCenterInstaller")) + "/";
         return installer;
     }
 

@@ -10,7 +10,7 @@ using Xunit;
 static class Machine
 {
     public static readonly string Bin = Path.GetDirectoryName(typeof(Machine).Assembly.Location);
-    public static readonly string ShippedData = Path.Combine(Bin, "..", "003_BRIVERIAGamingCenterInstaller", "Data");
+    public static readonly string ShippedData = Path.Combine(Bin, "..", "src", "BRIVERIAGamingCenterInstaller", "Data");
     public static readonly string DataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BRIVERIA", "DorroRo", "Data");
     static readonly string State = Environment.GetEnvironmentVariable("WINSTUB_DIR") ?? "/var/lib/winstub";
 
