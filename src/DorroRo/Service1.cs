@@ -42,7 +42,7 @@ namespace DorroRo
         private int g_OverClockType;
         Advapi32.ServiceControlHandlerEx myCallback = null;
         private string ServicePath = string.Empty;
-        private string ConfigureFiled = string.Empty;
+        private string ConfigureFolder = string.Empty;
 
         private static string g_stringASUSGPUReg = @"SOFTWARE\BRIVERIA\DorroRo";
 
@@ -69,7 +69,7 @@ namespace DorroRo
                             obj = g_rkExecutedSW.GetValue("EnableOC", 1);
                             if (obj != null)
                             {
-                                bEnableGPUOC = ((int)obj != 0 ? true : false);
+                                bEnableGPUOC = (int)obj != 0;
                             }
                             g_rkExecutedSW.Close();
                         }
@@ -148,7 +148,7 @@ namespace DorroRo
             {
 
             }
-            return (iIsEnable == 1 ? true : false);
+            return iIsEnable == 1;
         }
         public Service1()
         {
@@ -158,7 +158,7 @@ namespace DorroRo
         protected override void OnStart(string[] args)
         {
             ServicePath = GetROGServiceExePath("");
-            ConfigureFiled = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\BRIVERIA\\DorroRo\\Data";
+            ConfigureFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\BRIVERIA\\DorroRo\\Data";
 
             if (IsEnableNormalLog() == true)
             {
@@ -363,9 +363,7 @@ namespace DorroRo
                         BehaviorStatusTimer.Interval = 1 * 1000;
                         BehaviorStatusTimer.Start();
                     }
-                    {
-                        break;
-                    }
+                    break;
                 default:
                     break;
             }
@@ -377,7 +375,7 @@ namespace DorroRo
             Logger.log_info("Being - Control : " + control + "- Event type : " + eventType, this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
             switch (control)
             {
-                case 1:
+                case Advapi32.SERVICE_CONTROL_STOP:
                 case 5:
                     CustomCommand(177);
                     if (deviceEventHandle != IntPtr.Zero)
@@ -390,7 +388,7 @@ namespace DorroRo
                     if (control == 5)
                         OnShutdown();
 
-                    if (control == 1)
+                    if (control == Advapi32.SERVICE_CONTROL_STOP)
                         Stop();
                     break;
                 case 11:
@@ -426,14 +424,14 @@ namespace DorroRo
 
                             }
 
-                            Guid test = new Guid(dbcc.dbcc_classguid);
-                            string sValue = test.ToString("B");
+                            Guid classGuid = new Guid(dbcc.dbcc_classguid);
+                            string sValue = classGuid.ToString("B");
                             Logger.log_info("DBT_DEVICEARRIVAL Event interface - " + sValue, this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
                             if (string.Compare(sValue, "{5b45201d-f2f2-4f3b-85bb-30ff1f953599}", true, g_EnglishCulture) == 0)
                             {
                                 BehaviorStatusTimer.Stop();
                                 BehaviorStatusTimer.Start();
-                                Logger.log_info(" DBT_DEVICEARRIVAL - Resetting Graphics" + test.ToString(), this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
+                                Logger.log_info(" DBT_DEVICEARRIVAL - Resetting Graphics" + classGuid.ToString(), this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
                             }
                         }
 
@@ -445,14 +443,14 @@ namespace DorroRo
                         if (deviceNotification.dbcc_devicetype == User32.DBT_DEVTYP_DEVICEINTERFACE)
                         {
                             DEV_BROADCAST_DEVICEINTERFACE dbcc = (DEV_BROADCAST_DEVICEINTERFACE)Marshal.PtrToStructure(eventData, typeof(DEV_BROADCAST_DEVICEINTERFACE));
-                            Guid test = new Guid(dbcc.dbcc_classguid);
-                            string sValue = test.ToString("B");
+                            Guid classGuid = new Guid(dbcc.dbcc_classguid);
+                            string sValue = classGuid.ToString("B");
                             Logger.log_info("DBT_DEVICEREMOVECOMPLETE Event interface - " + sValue, this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
                             if (string.Compare(sValue, "{5b45201d-f2f2-4f3b-85bb-30ff1f953599}", true, g_EnglishCulture) == 0)
                             {
                                 BehaviorStatusTimer.Stop();
                                 BehaviorStatusTimer.Start();
-                                Logger.log_info("DBT_DEVICEREMOVECOMPLETE - Resetting Graphics" + test.ToString(), this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
+                                Logger.log_info("DBT_DEVICEREMOVECOMPLETE - Resetting Graphics" + classGuid.ToString(), this.GetType().Name, System.Reflection.MethodInfo.GetCurrentMethod().Name);
                             }
                         }
 
@@ -472,17 +470,17 @@ namespace DorroRo
                         }
 
                     }
-                    else if (eventType == 18)
+                    else if (eventType == (int)PowerBroadcastStatus.ResumeAutomatic)
                     {
                         PowerEvent(PowerBroadcastStatus.ResumeAutomatic);
                         OnPowerEvent(PowerBroadcastStatus.ResumeAutomatic);
                     }
-                    else if (eventType == 6)
+                    else if (eventType == (int)PowerBroadcastStatus.ResumeCritical)
                     {
                         PowerEvent(PowerBroadcastStatus.ResumeCritical);
                         OnPowerEvent(PowerBroadcastStatus.ResumeCritical);
                     }
-                    else if (eventType == 7)
+                    else if (eventType == (int)PowerBroadcastStatus.ResumeSuspend)
                     {
                         PowerEvent(PowerBroadcastStatus.ResumeSuspend);
                         OnPowerEvent(PowerBroadcastStatus.ResumeSuspend);
