@@ -58,26 +58,22 @@ namespace installer
             try
             {
                 System.IO.Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
-                string targetDirectory = Context.Parameters["SrcDir"];
-                if (!string.IsNullOrEmpty(targetDirectory) && targetDirectory.Length > 1)
+                string sourceDirectory = Context.Parameters["SrcDir"];
+                if (!string.IsNullOrEmpty(sourceDirectory) && sourceDirectory.Length > 1)
                 {
-                    targetDirectory = targetDirectory.Substring(0, targetDirectory.Length - 1);
-                    if (targetDirectory[targetDirectory.Length - 1] != '\\')
+                    sourceDirectory = sourceDirectory.Substring(0, sourceDirectory.Length - 1);
+                    if (sourceDirectory[sourceDirectory.Length - 1] != '\\')
                     {
-                        targetDirectory = targetDirectory + "\\" + "Data";
+                        sourceDirectory = sourceDirectory + "\\" + "Data";
                     }
                     else
                     {
-                        targetDirectory = targetDirectory + "Data";
+                        sourceDirectory = sourceDirectory + "Data";
                     }
 
-                    if (!string.IsNullOrEmpty(targetDirectory))
+                    if (!string.IsNullOrEmpty(sourceDirectory))
                     {
-                        string CpuName = GetCPUTType();
-                        string MachineModel = GetModelName();
-                        string filePath = string.Format(@"{0}\ROGTurboGear_{1}.xml", targetDirectory, MachineModel);
-                        bool sss = File.Exists(filePath);
-                        BRIVERIATurboGearConfiguration c = new BRIVERIATurboGearConfiguration(targetDirectory, true);
+                        BRIVERIATurboGearConfiguration c = new BRIVERIATurboGearConfiguration(sourceDirectory, true);
                         if (c.CPUModelIsMatch())
                         {
                             System.IO.FileInfo info = new FileInfo(c.LoadXMLFilePath);

@@ -131,7 +131,7 @@ namespace WeldaTix
         private delegate bool GPUControl_CreateClassInstance(UInt32 GamngCenterVersion, ref IntPtr GPUControlHandle, int Vendor);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate void GPUControl_DeleteClassInstance(IntPtr strInit);
+        private delegate void GPUControl_DeleteClassInstance(IntPtr GPUControlHandle);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate int GPUControl_GetDisplayVendor();
