@@ -5,7 +5,7 @@ using System.IO;
 using installer;
 using Xunit;
 
-// One test a job of installer.InstallerClass, called as the installer host calls it.
+// The tests of installer.InstallerClass, called as the installer host calls it.
 public class InstallerTests
 {
     const string Bios = @"HARDWARE\DESCRIPTION\System\BIOS";

@@ -6,7 +6,7 @@ using System.Threading;
 using DorroRo;
 using Xunit;
 
-// One test a job of DorroRo.Service1, run in this process: controls reach the handler that it registers through `sc PID`.
+// The tests of DorroRo.Service1, run in this process: controls reach the handler that it registers through `sc PID`.
 public class ServiceTests
 {
     static readonly string Pid = Process.GetCurrentProcess().Id.ToString();
