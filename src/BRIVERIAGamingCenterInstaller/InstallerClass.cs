@@ -221,7 +221,7 @@ namespace installer
 
         public override void Commit(IDictionary savedState)
         {
-            BriveriaAPIClass.SetFullControl(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64,
+            BriveriaAPIClass.SetReadAccess(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64,
                 @"SOFTWARE\BRIVERIA\BRIVERIA Gaming Control Service");
             base.Commit(savedState);
         }

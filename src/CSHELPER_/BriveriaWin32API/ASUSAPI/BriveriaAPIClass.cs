@@ -94,7 +94,7 @@ namespace BriveriaWin32API.ASUSAPI
         /// <summary>
         /// Gives Everyone read access to the registry key.
         /// </summary>
-        public static void SetFullControl(RegistryHive hive, RegistryView view, string subKey)
+        public static void SetReadAccess(RegistryHive hive, RegistryView view, string subKey)
         {
             try
             {
@@ -107,11 +107,11 @@ namespace BriveriaWin32API.ASUSAPI
                         InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
                     key.SetAccessControl(security);
                 }
-                Logger.log_info("Read access given - " + subKey, typeof(BriveriaAPIClass).Name, "SetFullControl");
+                Logger.log_info("Read access given - " + subKey, typeof(BriveriaAPIClass).Name, "SetReadAccess");
             }
             catch (Exception ex)
             {
-                Logger.log_info("Could not set the access control of " + subKey + " : " + ex.Message, typeof(BriveriaAPIClass).Name, "SetFullControl");
+                Logger.log_info("Could not set the access control of " + subKey + " : " + ex.Message, typeof(BriveriaAPIClass).Name, "SetReadAccess");
             }
         }
     }
