@@ -147,66 +147,6 @@ namespace installer
         }
         #endregion
 
-        private string GetModelName()
-        {
-            string MachineModel = string.Empty;
-            try
-            {
-                Microsoft.Win32.RegistryKey localMachineX64View = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
-                if (localMachineX64View != null)
-                {
-                    using (Microsoft.Win32.RegistryKey key = localMachineX64View.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS", false))
-                    {
-                        if (key != null)
-                        {
-                            object value = key.GetValue("SystemProductName", string.Empty);
-                            if (value != null)
-                            {
-                                MachineModel = value.ToString();
-                            }
-                            key.Close();
-                        }
-                    }
-                    localMachineX64View.Close();
-                }
-            }
-            catch (Exception e)
-            {
-               
-            }
-            return MachineModel;
-        }
-
-        private string GetCPUTType()
-        {
-            string CPUName = string.Empty;
-            try
-            {
-                Microsoft.Win32.RegistryKey localMachineX64View = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
-                if (localMachineX64View != null)
-                {
-                    using (Microsoft.Win32.RegistryKey key = localMachineX64View.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0", false))
-                    {
-                        if (key != null)
-                        {
-                            object value = key.GetValue("ProcessorNameString", string.Empty);
-                            if (value != null)
-                            {
-                                CPUName = value.ToString();
-                            }
-                            key.Close();
-                        }
-                    }
-                    localMachineX64View.Close();
-                }
-            }
-            catch (Exception e)
-            {
-
-            }
-            return CPUName;
-        }
-
         #region Install
         public override void Install(IDictionary savedState)
         {
